@@ -30,17 +30,15 @@ List<Transaction> TransactionsOf(Guid tenantId, string? installationName = null)
     return installationName == null ? transactions : transactions.FindAll(t => t.InstallationName == installationName);
 }
 
-Document? FindDocument(Guid tenantId, Guid transactionId, Guid documentId)
-{
-    return TransactionsOf(tenantId).Find(t => t.Id == transactionId)?.Documents.FirstOrDefault(d => d.Id == documentId);
-}
+Transaction? FindTransaction(Guid tenantId, Guid transactionId) => TransactionsOf(tenantId).Find(t => t.Id == transactionId);
+Document? FindDocument(Guid tenantId, Guid transactionId, Guid documentId) =>
+    FindTransaction(tenantId, transactionId)?.Documents.FirstOrDefault(d => d.Id == documentId);
 
-Blob AddBlob(Document document, BlobType type, byte[] bytes)
+void AddBlob(Document document, BlobType type, byte[] bytes)
 {
     var blob = new Blob { Id = Guid.NewGuid(), Type = type, Length = bytes.Length };
     files[blob.Id] = bytes;
     document.Blobs.Add(blob);
-    return blob;
 }
 
 IResult Found(object? value) => value == null ? Results.NotFound() : Results.Ok(value);
@@ -68,7 +66,7 @@ tenant.MapGet("/installations/{installationName}", (Guid tenantId, string instal
 
 tenant.MapPut("/transactions", (Guid tenantId, Transaction committing) =>
 {
-    var transaction = TransactionsOf(tenantId).Find(t => t.Id == committing.Id);
+    var transaction = FindTransaction(tenantId, committing.Id);
     if (transaction == null) return Results.NotFound();
     transaction.Committed = committing.Committed;
     transaction.TimeZoneOffsetMinutes = committing.TimeZoneOffsetMinutes;
@@ -80,11 +78,11 @@ tenant.MapPut("/transactions", (Guid tenantId, Transaction committing) =>
     return Results.Ok(transaction);
 });
 tenant.MapGet("/transactions/{transactionId:guid}", (Guid tenantId, Guid transactionId) =>
-    Found(TransactionsOf(tenantId).Find(t => t.Id == transactionId)));
+    Found(FindTransaction(tenantId, transactionId)));
 
 tenant.MapPost("/transactions/{transactionId:guid}/documents", (Guid tenantId, Guid transactionId, List<Document> documents) =>
 {
-    var transaction = TransactionsOf(tenantId).Find(t => t.Id == transactionId);
+    var transaction = FindTransaction(tenantId, transactionId);
     if (transaction == null) return Results.NotFound();
     foreach (var document in documents)
     {
